@@ -372,3 +372,30 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY, at TEXT NOT NULL, admin
         _ = new LedgerStore(dir, null, backupPassphrase);
     }
 }
+
+/// <summary>
+/// Keeps the backup share connected while an archive is written. On Windows with a user set it
+/// connects the UNC share of the target with that user; otherwise the target is a folder the
+/// machine already reaches and nothing is connected.
+/// </summary>
+internal sealed class SmbBackupConnection : IDisposable
+{
+    readonly string share;
+    SmbBackupConnection(string share) { this.share = share; }
+    public static SmbBackupConnection Open(string target, string user, string passwordProtected)
+    {
+        if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(user)) return new SmbBackupConnection(null);
+        // \\host\share\folder connects as \\host\share.
+        var parts = target.TrimStart('\\').Split('\\');
+        if (!target.StartsWith(@"\\") || parts.Length < 2) throw new InvalidOperationException(@"异机备份目录须为 \\主机\共享 路径");
+        var share = $@"\\{parts[0]}\{parts[1]}";
+        var result = WNetAddConnection2(new NetResource { Type = 1, RemoteName = share }, HostSecret.Read(passwordProtected, null), user, 0);
+        if (result != 0) throw new InvalidOperationException($"无法连接异机共享目录（错误 {result}）");
+        return new SmbBackupConnection(share);
+    }
+    public void Dispose() { if (share != null) WNetCancelConnection2(share, 0, true); }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    sealed class NetResource { public int Scope, Type, DisplayType, Usage; public string LocalName, RemoteName, Comment, Provider; }
+    [DllImport("mpr.dll", CharSet = CharSet.Unicode)] static extern int WNetAddConnection2(NetResource resource, string password, string user, int flags);
+    [DllImport("mpr.dll", CharSet = CharSet.Unicode)] static extern int WNetCancelConnection2(string name, int flags, bool force);
+}

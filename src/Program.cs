@@ -99,7 +99,7 @@ public class Program
   app.MapPost("/api/bootstrap",(HttpContext ctx,BootstrapRequest input)=>
   {
    // Bootstrap is accepted only from the local machine.
-   if(!IPAddress.IsLoopback(ctx.Connection.RemoteIpAddress!))return Results.Forbid();
+   if(!IPAddress.IsLoopback(ctx.Connection.RemoteIpAddress!))return Results.StatusCode(403);
    var expectedToken=builder.Configuration["MeltatraLedger:BootstrapToken"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_BOOTSTRAP_TOKEN");
    // An unset or blank configured token rejects every bootstrap. The comparison takes a fixed time
    // over the UTF-8 bytes.
