@@ -9,12 +9,14 @@ using SkiaSharp;
 internal sealed class CustomerPhotos : IDisposable {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
     private readonly HttpClient http;
+    private readonly string relay;
     private readonly Timer cleanup;
     private readonly Dictionary<string, StagedPhoto> staged = [];
     private readonly SemaphoreSlim fetchGate = new(2);
     private readonly object gate = new();
 
-    public CustomerPhotos(HttpClient? client = null) {
+    public CustomerPhotos(HttpClient? client, string relay) {
+        this.relay = relay.TrimEnd('/');
         // Redirects are disabled so the request stays on the relay host.
         http = client ?? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(12) };
         // Expired entries are also purged each minute so they do not linger between calls.
@@ -27,7 +29,7 @@ internal sealed class CustomerPhotos : IDisposable {
         // At most two fetches and decodes run at once; later callers wait here.
         await fetchGate.WaitAsync(cancellation);
         try {
-            using HttpResponseMessage response = await http.GetAsync("https://replacement-form.example/api/intake/" + match.Groups[1].Value, HttpCompletionOption.ResponseHeadersRead, cancellation);
+            using HttpResponseMessage response = await http.GetAsync(relay + "/api/intake/" + match.Groups[1].Value, HttpCompletionOption.ResponseHeadersRead, cancellation);
         if (response.StatusCode == HttpStatusCode.Gone) throw new ArgumentException("资料码已过期，请顾客重新填写、拍摄。");
         if (!response.IsSuccessStatusCode) throw new ArgumentException("照片中转暂不可用，请稍后重新扫码；未登记补卡。");
         await using Stream stream = await response.Content.ReadAsStreamAsync(cancellation);

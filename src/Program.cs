@@ -23,6 +23,7 @@ public class Program
   var backupPassword=builder.Configuration["MeltatraLedger:BackupPasswordProtected"];
   var tlsPath=builder.Configuration["MeltatraLedger:TlsPath"];
   var ocrPath=builder.Configuration["MeltatraLedger:TesseractPath"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_TESSERACT");
+  var intakeRelay=builder.Configuration["MeltatraLedger:IntakeRelay"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_INTAKE_RELAY")??"https://replacement-form.example";
   // With a certificate path set, Kestrel serves HTTP on loopback port 18444 and HTTPS on every
   // interface on port 18443. Without one, the default listeners apply.
   if(!string.IsNullOrEmpty(tlsPath))
@@ -53,7 +54,7 @@ public class Program
   }
   var store=new LedgerStore(dataDir,backup,backupPassphrase,backupUser,backupPassword);
   builder.Services.AddSingleton(store);
-  builder.Services.AddSingleton<CustomerPhotos>();
+  builder.Services.AddSingleton(_=>new CustomerPhotos(null,intakeRelay));
   builder.Services.AddHostedService<DailyBackupService>();
   builder.Host.UseWindowsService();
   var app=builder.Build();
