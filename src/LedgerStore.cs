@@ -301,7 +301,7 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY, at TEXT NOT NULL, admin
         using var r = c.ExecuteReader(); var list = new List<CaseRow>(); while (r.Read()) list.Add(ReadCase(r)); return list;
     }
     public object Audit(long id) { using var db = Open(); using var c = Command(db, "SELECT at,admin_id,action,detail FROM audit WHERE case_id=$id ORDER BY id", ("$id", id)); using var r = c.ExecuteReader(); var list = new List<object>(); while (r.Read()) list.Add(new { at = r.GetString(0), admin = r.GetInt64(1), action = r.GetString(2), detail = r.GetString(3) }); return list; }
-    public void Log(long admin, string action, long id, string detail) { using var db = Open(); Log(db, null, admin, action, id, detail); }
+    public void Log(long admin, string action, long id, string detail) { lock (gate) { using var db = Open(); Log(db, null, admin, action, id, detail); } }
     static void Log(SqliteConnection db, SqliteTransaction tx, long admin, string action, long id, string detail) { using var c = Command(db, "INSERT INTO audit(at,admin_id,action,case_id,detail) VALUES($t,$a,$action,$id,$d)", ("$t", Now()), ("$a", admin), ("$action", action), ("$id", id), ("$d", detail)); c.Transaction = tx; c.ExecuteNonQuery(); }
     static string BackupPassphrase(string value)
     {
