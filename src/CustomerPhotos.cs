@@ -73,9 +73,9 @@ internal sealed class CustomerPhotos : IDisposable {
             // the decoded size is checked after Base64 decoding.
             if (photoBytes.Length > 180_000 || codec is null || codec.EncodedFormat != SKEncodedImageFormat.Jpeg || Math.Min(codec.Info.Width, codec.Info.Height) < 240 || Math.Max(codec.Info.Width, codec.Info.Height) > 1024)
                 throw new ArgumentException("照片须为清晰的现场 JPEG 照片。");
-            using SKBitmap persisted = new(codec.Info);
-            if (codec.GetPixels(persisted.Info, persisted.GetPixels()) != SKCodecResult.Success) throw new ArgumentException("照片无法读取，请重新拍摄。");
-            using SKImage image = SKImage.FromBitmap(persisted);
+            using SKBitmap bitmap = new(codec.Info);
+            if (codec.GetPixels(bitmap.Info, bitmap.GetPixels()) != SKCodecResult.Success) throw new ArgumentException("照片无法读取，请重新拍摄。");
+            using SKImage image = SKImage.FromBitmap(bitmap);
             using SKData normalized = image.Encode(SKEncodedImageFormat.Jpeg, 82);
             byte[] jpeg = normalized.ToArray();
             if (jpeg.Length > 250_000) throw new ArgumentException("照片过大，请重新拍摄。");

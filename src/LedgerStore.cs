@@ -37,12 +37,12 @@ internal sealed class LedgerStore
         this.backupUser = backupUser;
         this.backupPasswordProtected = backupPasswordProtected;
         dbPath = Path.Combine(dir, "ledger.db");
-        var kp = Path.Combine(dir, "ledger.key");
+        var keyPath = Path.Combine(dir, "ledger.key");
         // On Windows the ledger key is wrapped with DPAPI for the machine, so the key file only
         // opens on this machine. Elsewhere it is stored as Base64 text. Losing this file makes
         // ledger.db unreadable, which is why backups carry the key.
-        if (File.Exists(kp)) key = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(File.ReadAllBytes(kp), null, DataProtectionScope.LocalMachine) : Convert.FromBase64String(File.ReadAllText(kp));
-        else { key = RandomNumberGenerator.GetBytes(32); File.WriteAllBytes(kp, OperatingSystem.IsWindows() ? ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine) : System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(key))); }
+        if (File.Exists(keyPath)) key = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(File.ReadAllBytes(keyPath), null, DataProtectionScope.LocalMachine) : Convert.FromBase64String(File.ReadAllText(keyPath));
+        else { key = RandomNumberGenerator.GetBytes(32); File.WriteAllBytes(keyPath, OperatingSystem.IsWindows() ? ProtectedData.Protect(key, null, DataProtectionScope.LocalMachine) : System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(key))); }
         using var db = Open();
         Execute(db, @"CREATE TABLE IF NOT EXISTS admins(id INTEGER PRIMARY KEY, card TEXT UNIQUE NOT NULL, name TEXT NOT NULL, role TEXT NOT NULL, salt BLOB NOT NULL, pin_hash BLOB NOT NULL, failed INTEGER NOT NULL DEFAULT 0, lock_until TEXT);
 CREATE TABLE IF NOT EXISTS cases(id INTEGER PRIMARY KEY, created TEXT NOT NULL, updated TEXT NOT NULL, status TEXT NOT NULL, name TEXT NOT NULL, phone TEXT NOT NULL, old_card TEXT NOT NULL, new_card TEXT, new_balance_cents INTEGER, source TEXT NOT NULL, note TEXT);

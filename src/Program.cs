@@ -17,10 +17,10 @@ public class Program
   var dataDir=Environment.GetEnvironmentVariable("MELTATRA_LEDGER_DATA")??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"MeltatraReplacementLedger");
   Directory.CreateDirectory(dataDir);
   builder.Configuration.AddJsonFile(Path.Combine(dataDir,"host-config.json"),optional:true,reloadOnChange:false);
-  var backup=builder.Configuration["MeltatraLedger:BackupDir"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_BACKUP_DIR");
+  var backupDir=builder.Configuration["MeltatraLedger:BackupDir"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_BACKUP_DIR");
   var backupPassphrase=HostSecret.Read(builder.Configuration["MeltatraLedger:BackupPassphraseProtected"],builder.Configuration["MeltatraLedger:BackupPassphrase"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_BACKUP_PASSPHRASE"));
   var backupUser=builder.Configuration["MeltatraLedger:BackupUser"];
-  var backupPassword=builder.Configuration["MeltatraLedger:BackupPasswordProtected"];
+  var backupPasswordProtected=builder.Configuration["MeltatraLedger:BackupPasswordProtected"];
   var tlsPath=builder.Configuration["MeltatraLedger:TlsPath"];
   var ocrPath=builder.Configuration["MeltatraLedger:TesseractPath"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_TESSERACT");
   var intakeRelay=builder.Configuration["MeltatraLedger:IntakeRelay"]??Environment.GetEnvironmentVariable("MELTATRA_LEDGER_INTAKE_RELAY")??"https://replacement-form.example";
@@ -46,13 +46,13 @@ public class Program
     // Reads one JSON line from standard input with card, name and PIN. Empty input fails
     // deserialization and sets exit code 1.
     var input=JsonSerializer.Deserialize<ResetOwnerRequest>(Console.ReadLine()??"")??throw new InvalidOperationException("Missing owner reset input.");
-    new LedgerStore(dataDir,backup,backupPassphrase,backupUser,backupPassword).ResetEmptyOwner(input.Card,input.Name,input.Pin);
+    new LedgerStore(dataDir,backupDir,backupPassphrase,backupUser,backupPasswordProtected).ResetEmptyOwner(input.Card,input.Name,input.Pin);
     Console.WriteLine("Empty ledger owner reset completed.");
    }
    catch(Exception ex){Console.Error.WriteLine(ex.Message);Environment.ExitCode=1;}
    return;
   }
-  var store=new LedgerStore(dataDir,backup,backupPassphrase,backupUser,backupPassword);
+  var store=new LedgerStore(dataDir,backupDir,backupPassphrase,backupUser,backupPasswordProtected);
   builder.Services.AddSingleton(store);
   builder.Services.AddSingleton(_=>new CustomerPhotos(null,intakeRelay));
   builder.Services.AddHostedService<DailyBackupService>();
@@ -70,8 +70,8 @@ public class Program
    // Only requests under /api/embedded that carry exactly this fixed Origin, compared
    // case-sensitively, get the cross-origin headers. All other origins go through the same-origin
    // check below.
-   var sameOriginPhotoFrame=ctx.Request.Path.StartsWithSegments("/api/embedded")&&StringComparer.Ordinal.Equals(ctx.Request.Headers.Origin.ToString(),"https://saas.norrevan.cn");
-   if(sameOriginPhotoFrame)
+   var allowedEmbeddedOrigin=ctx.Request.Path.StartsWithSegments("/api/embedded")&&StringComparer.Ordinal.Equals(ctx.Request.Headers.Origin.ToString(),"https://saas.norrevan.cn");
+   if(allowedEmbeddedOrigin)
    {
     ctx.Response.Headers.AccessControlAllowOrigin="https://saas.norrevan.cn";
     ctx.Response.Headers.AccessControlAllowMethods="GET, POST, OPTIONS";
@@ -88,7 +88,7 @@ public class Program
    if((ctx.Request.Method=="POST"||ctx.Request.Method=="PUT"||ctx.Request.Method=="DELETE")&&ctx.Request.Headers.Origin.Count>0)
    {
     var expected=$"{ctx.Request.Scheme}://{ctx.Request.Host}";
-    if(!sameOriginPhotoFrame&&!StringComparer.OrdinalIgnoreCase.Equals(ctx.Request.Headers.Origin.ToString(),expected)){ctx.Response.StatusCode=403;return;}
+    if(!allowedEmbeddedOrigin&&!StringComparer.OrdinalIgnoreCase.Equals(ctx.Request.Headers.Origin.ToString(),expected)){ctx.Response.StatusCode=403;return;}
    }
    await next();
   });
