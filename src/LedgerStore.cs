@@ -313,15 +313,15 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY, at TEXT NOT NULL, admin
     public void SetBackupFailure(string message) { backupError = message; }
     public void Backup()
     {
-        var target = backupDir; if (string.IsNullOrWhiteSpace(target)) throw new InvalidOperationException("未配置异机备份目录"); var passphrase = BackupPassphrase(backupPassphrase);
+        if (string.IsNullOrWhiteSpace(backupDir)) throw new InvalidOperationException("未配置异机备份目录"); var passphrase = BackupPassphrase(backupPassphrase);
         lock (gate)
         {
             try
             {
                 // The share connection stays open for the whole write. If the share path is not
                 // reachable, the backup fails instead of writing somewhere local.
-                using var share = SmbBackupConnection.Open(target, backupUser, backupPasswordProtected);
-                if (!Directory.Exists(target))
+                using var share = SmbBackupConnection.Open(backupDir, backupUser, backupPasswordProtected);
+                if (!Directory.Exists(backupDir))
                     throw new InvalidOperationException("异机共享目录不可用，未创建本地替代备份");
                 {
                     // The checkpoint folds the WAL into ledger.db, so the byte copy holds
@@ -337,7 +337,7 @@ CREATE TABLE IF NOT EXISTS audit(id INTEGER PRIMARY KEY, at TEXT NOT NULL, admin
                     var cipher = new byte[plain.Length]; var tag = new byte[16]; using (var aes = new AesGcm(wrapKey, 16)) aes.Encrypt(nonce, plain, cipher, tag);
                     // The millisecond timestamp together with CreateNew means an existing archive
                     // is never overwritten.
-                    var archivePath = Path.Combine(target, $"ledger-{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}.xnrbackup");
+                    var archivePath = Path.Combine(backupDir, $"ledger-{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}.xnrbackup");
                     using var file = new FileStream(archivePath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                     // The layout is an 8-byte magic, a 16-byte salt, a 12-byte nonce and a 16-byte
                     // tag (52 bytes in all), then the ciphertext. Restore reads these same
