@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Http;
-
 internal record Admin(long Id, string Name, string Role);
 
 /// <summary>

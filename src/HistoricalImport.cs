@@ -1,10 +1,3 @@
-using System.Collections.Generic;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Data.Sqlite;
-
 /// <summary>
 /// One older record to import; NewBalance is required here, unlike on a stored case, so every
 /// imported row carries a balance.

@@ -1,8 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using SkiaSharp;
-
 /// <summary>
 /// Mime names the image type and Base64 carries the image bytes encoded as base64 text, so the
 /// picture can travel inside a JSON body.
